@@ -52,7 +52,7 @@ namespace ComUpdate
                     {
                         var _tf = targetFolder;
                         if (!string.IsNullOrEmpty(lib)
-                            && ".dll".Equals(f.Extension)) {
+                            && ".dll".Equals(f.Extension, StringComparison.OrdinalIgnoreCase)) {
                             _tf = lib;
                         }
 

@@ -44,9 +44,12 @@ namespace ComUpdate
             }
 
             bool result = CopyFileUtil.doCopyFiles(BaseDirectory + "update", BaseDirectory,libpath);
-            // The update folder is deleted even when copying failed, so a failed update cannot be
+            // The update folder is deleted only when copying succeeded, so a failed update can be
             // retried from it.
-            System.IO.Directory.Delete(BaseDirectory + SourceFolder, true);
+            if (result)
+            {
+                System.IO.Directory.Delete(BaseDirectory + SourceFolder, true);
+            }
             if (!result)
             {
                 Console.WriteLine("文件更新失败");

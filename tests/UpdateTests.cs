@@ -101,7 +101,7 @@ namespace ComUpdate.Tests
         }
 
         [Fact]
-        public void ReportsFailedCopyAndDeletesUpdateWithoutRestarting()
+        public void ReportsFailedCopyAndKeepsUpdateWithoutRestarting()
         {
             WriteScript(Path.Combine(program, "run.sh"));
             Directory.CreateDirectory(Path.Combine(program, "blocked"));
@@ -110,7 +110,7 @@ namespace ComUpdate.Tests
             string output = Run("run.sh");
 
             Assert.Contains("文件更新失败", output);
-            Assert.False(Directory.Exists(Update));
+            Assert.True(File.Exists(Path.Combine(Update, "blocked")));
             Assert.False(File.Exists(Marker));
         }
 
