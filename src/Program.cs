@@ -44,17 +44,14 @@ namespace ComUpdate
             }
 
             bool result = CopyFileUtil.doCopyFiles(BaseDirectory + "update", BaseDirectory,libpath);
-            // The update folder is deleted only when copying succeeded, so a failed update can be
-            // retried from it.
-            if (result)
-            {
-                System.IO.Directory.Delete(BaseDirectory + SourceFolder, true);
-            }
             if (!result)
             {
                 Console.WriteLine("文件更新失败");
                 return;
             }
+            // The update folder is deleted only when copying succeeded, so a failed update can be
+            // retried from it.
+            System.IO.Directory.Delete(BaseDirectory + SourceFolder, true);
             System.Diagnostics.Process p = null;
             try
             {
