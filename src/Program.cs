@@ -37,13 +37,13 @@ namespace ComUpdate
 
             // BaseDirectory ends with a separator, so plain concatenation gives the update folder
             // under it.
-            if (!System.IO.Directory.Exists(BaseDirectory + "update"))
+            if (!System.IO.Directory.Exists(BaseDirectory + SourceFolder))
             {
-                Console.WriteLine("找不到路径:{0}", BaseDirectory + "update");
+                Console.WriteLine("找不到路径:{0}", BaseDirectory + SourceFolder);
                 return;
             }
 
-            bool result = CopyFileUtil.doCopyFiles(BaseDirectory + "update", BaseDirectory,libpath);
+            bool result = CopyFileUtil.doCopyFiles(BaseDirectory + SourceFolder, BaseDirectory,libpath);
             if (!result)
             {
                 Console.WriteLine("文件更新失败");
