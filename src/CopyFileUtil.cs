@@ -5,8 +5,8 @@ namespace ComUpdate
 {
     class CopyFileUtil
     {
-        public static readonly string Path01 = "/";
-        public static readonly string Path02 = "\\";
+        public static readonly string SlashSeparator = "/";
+        public static readonly string BackslashSeparator = "\\";
 
         /// <summary>
         /// Returns false instead of throwing when any file still fails after its retries. The first
@@ -83,7 +83,7 @@ namespace ComUpdate
 
         public static string genPath(string start, string name)
         {
-            return start + Path01 + name;
+            return start + SlashSeparator + name;
         }
     }
 }
