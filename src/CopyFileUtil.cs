@@ -50,13 +50,13 @@ namespace ComUpdate
                 {
                     try
                     {
-                        var _tf = targetFolder;
+                        var fileTargetFolder = targetFolder;
                         if (!string.IsNullOrEmpty(lib)
                             && ".dll".Equals(f.Extension, StringComparison.OrdinalIgnoreCase)) {
-                            _tf = lib;
+                            fileTargetFolder = lib;
                         }
 
-                        string tPath = genPath(_tf, f.Name);
+                        string tPath = genPath(fileTargetFolder, f.Name);
                         f.CopyTo(tPath, true);
                     }
                     catch (Exception e)
